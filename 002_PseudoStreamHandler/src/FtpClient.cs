@@ -31,6 +31,8 @@ namespace PseudoStreamHandler
     {
         #region --- Event Objects ---
         public event EventHandler<FtpEventArgs> Processed;
+
+        public event EventHandler<LogEntry> Logging;
         #endregion
 
         #region === Static Members ===
@@ -159,6 +161,10 @@ namespace PseudoStreamHandler
                             }
 
                             LogEntry logEntry = new LogEntry { Msg = controlCmd };
+                            if (Logging != null)
+                            {
+                                Logging(this, logEntry);
+                            }
 
                             // process the ftp command.
                             if (controlResponse == null)

@@ -297,10 +297,10 @@ namespace WbemStreamHandler
         {
             String relativePath = context.URL.LocalPath.Replace("/", "\\");
             String baseDir = Path.GetFullPath(String.Format(@"{0}\", _env.Directory).Replace(@"\\", @"\"));
-            // The trailing backslash keeps a sibling folder such as "C:\media2" from passing the
+            // The trailing separator keeps a sibling folder such as "C:\media2" from passing the
             // prefix check for "C:\media".
-            if (!baseDir.EndsWith(@"\"))
-            { baseDir += @"\"; }
+            if (!baseDir.EndsWith(Path.DirectorySeparatorChar.ToString()))
+            { baseDir += Path.DirectorySeparatorChar; }
             // Resolves ".." segments before the prefix check. With base "C:\media\", the path
             // "/../x.mov" becomes "C:\x.mov" and yields null.
             String fileName = Path.GetFullPath(String.Format(@"{0}\{1}", _env.Directory, relativePath).Replace(@"\\", @"\"));
