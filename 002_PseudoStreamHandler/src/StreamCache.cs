@@ -5,7 +5,6 @@ namespace PseudoStreamHandler
 {
     public class StreamData
     {
-        private LinkedList<int> _list = new LinkedList<int>();
         private Dictionary<int, MemoryStream> _ref = new Dictionary<int, MemoryStream>();
 
         public MemoryStream this[string key] // param : path and query
@@ -19,17 +18,8 @@ namespace PseudoStreamHandler
 
         public MemoryStream Add(string key)
         {
-            int code = key.GetHashCode();
-
-            if (_list.Count > 1) // Cache 2 object
-            {
-                _ref.Remove(_list.First.Value);
-                _list.RemoveFirst();
-            }
-            _list.AddLast(code);
-
             MemoryStream retVal = new MemoryStream();
-            _ref[code] = retVal;
+            _ref[key.GetHashCode()] = retVal;
             return retVal;
         }
     }
