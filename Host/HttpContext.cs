@@ -75,10 +75,15 @@ namespace Host
                     : OutStream.CanSeek ? OutStream.Length - OutStream.Position : -1;
                 if (count >= 0) response.ContentLength64 = count; else response.SendChunked = true;
 
+                // Mono's chunked request stream, which 004 relays, reads 0 before its end when a read
+                // brings only chunk framing; at its end every read gives 0 at once
                 byte[] buffer = new byte[32768];
-                int read;
-                while (count != 0 && (read = OutStream.Read(buffer, 0, count < 0 ? buffer.Length : (int)Math.Min(count, buffer.Length))) > 0)
+                int read, empty = 0;
+                while (count != 0 && empty < 3)
                 {
+                    read = OutStream.Read(buffer, 0, count < 0 ? buffer.Length : (int)Math.Min(count, buffer.Length));
+                    empty = read > 0 ? 0 : empty + 1;
+                    if (read == 0) continue;
                     response.OutputStream.Write(buffer, 0, read);
                     if (count > 0) count -= read;
                 }
