@@ -27,13 +27,17 @@ namespace Tests
         }
 
         [Fact]
-        public void AnswersAnotherExtensionWith404()
+        public void AnswersAnotherExtensionAndAMissingFileWith404()
         {
             using (Server server = new Server(Path.GetTempPath(), "Mp4StreamHandler", "WbemStreamHandler"))
             {
                 HttpWebResponse response = server.Get("/clip.avi");
                 Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
                 Assert.Empty(Server.Body(response));
+
+                response = server.Get("/missing.mp4");
+                Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+                response.Close();
             }
         }
     }

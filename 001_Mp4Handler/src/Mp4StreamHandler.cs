@@ -55,7 +55,9 @@ namespace Mp4Handler
 			string ext = Path.GetExtension(relpath).ToLower();
 			try
 			{
-				string path = string.Format("{0}\\{1}", _env.Directory, relpath).Replace("\\\\", "\\");
+				string path = Path.GetFullPath(string.Format("{0}\\{1}", _env.Directory, relpath).Replace("\\\\", "\\"));
+				// a path that leaves the media folder is not served
+				if (!path.StartsWith(Path.GetFullPath(_env.Directory + "\\"), StringComparison.OrdinalIgnoreCase)) throw new NotSupportedException();
 				switch (ext)
 				{
 					case ".mp4":
@@ -69,6 +71,7 @@ namespace Mp4Handler
 								SetHeaderRange(httpContext);
 								httpContext.OnProcessed();
 							}
+							else throw new NotSupportedException();
 						}
 						break;
 					default:
@@ -129,7 +132,12 @@ namespace Mp4Handler
 				if (rangeNumbers.Length > 1)
 				{
 					long res = 0;
-					if (long.TryParse(rangeNumbers[1], out res)) context.Range.Right = res;
+					// "-N" asks for the last N bytes; an end past the file stops at its last byte
+					if (long.TryParse(rangeNumbers[1], out res))
+					{
+						if (rangeNumbers[0].Length == 0) context.Range.Left = Math.Max(0, context.OutStream.Length - res);
+						else context.Range.Right = Math.Min(res, context.OutStream.Length - 1);
+					}
 				}
 			}
 		}
