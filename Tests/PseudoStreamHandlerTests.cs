@@ -47,7 +47,10 @@ namespace Tests
             using (TcpClient control = new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port))
             {
                 TcpClient served = listener.AcceptTcpClient();
-                new Thread(() => new FtpClient(root).HandleClient(served)).Start();
+                ManualResetEvent processed = new ManualResetEvent(false);
+                FtpClient ftp = new FtpClient(root);
+                ftp.Processed += (sender, e) => processed.Set();
+                new Thread(() => ftp.HandleClient(served)).Start();
                 StreamReader reader = new StreamReader(control.GetStream(), Encoding.ASCII);
                 Func<string, string> send = command =>
                 {
@@ -57,6 +60,7 @@ namespace Tests
                 };
 
                 Assert.StartsWith("220 ", reader.ReadLine());
+                Assert.StartsWith("530 ", send("PWD"));
                 Assert.StartsWith("331 ", send("USER me"));
                 Assert.StartsWith("230 ", send("PASS secret"));
                 Assert.Equal("257 \"/\" is current directory.", send("PWD"));
@@ -67,7 +71,11 @@ namespace Tests
                 Assert.StartsWith("200 ", send("MODE S"));
                 Assert.StartsWith("504 ", send("MODE B"));
                 Assert.StartsWith("502 ", send("XYZ"));
+                send("SIZE 7");
+                send("SIZE 7");
                 Assert.StartsWith("221 ", send("QUIT"));
+                // a session that asked for a size ends with Processed, with no transfer too
+                Assert.True(processed.WaitOne(10000));
             }
             listener.Stop();
         }

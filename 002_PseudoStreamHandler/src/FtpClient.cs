@@ -87,13 +87,14 @@ namespace PseudoStreamHandler
         #region --- Methods ---
         string CheckUser()
         {
-            return null;
+            // PASS sets the current directory: until then only the commands in _validCommands pass.
+            return _currentDirectory == null ? "530 Not logged in." : null;
         }
 
         public void HandleClient(TcpClient client)
         {
-            // Reset the "done" event.
-            _done.Reset();
+            // Set the "done" event: no transfer is under way yet.
+            _done.Set();
 
             // Initialize the client state for this client.
             PassiveListener dataListener = null;
@@ -117,7 +118,7 @@ namespace PseudoStreamHandler
                     // Initialize data stream variables.
                     string controlRequest = String.Empty;
                     string renameFrom = String.Empty;
-                    long offset = -1;
+                    long offset = 0;
 
                     // while there's request(s),
                     // process each request and write an appriopriate response.
@@ -240,7 +241,7 @@ namespace PseudoStreamHandler
                                         controlResponse = Store(NormalizeFilename(arguments), dataListener, offset);
                                         break;
                                     case "STOU":
-                                        controlResponse = StoreUnique(NormalizeFilename(new Guid().ToString()), dataListener, offset);
+                                        controlResponse = StoreUnique(NormalizeFilename(Guid.NewGuid().ToString()), dataListener, offset);
                                         break;
                                     case "APPE":
                                         controlResponse = Append(NormalizeFilename(arguments), dataListener, offset);
@@ -285,7 +286,12 @@ namespace PseudoStreamHandler
                                         controlResponse = FileModificationTime(arguments);
                                         break;
                                     case "SIZE":
-                                        CountStream(pathname = NormalizeFilename(arguments));
+                                        // the session counts one stream, the last one asked for.
+                                        if (pathname != NormalizeFilename(arguments))
+                                        {
+                                            UnCountStream(pathname);
+                                            CountStream(pathname = NormalizeFilename(arguments));
+                                        }
                                         controlResponse = FileSize(NormalizeFilename(arguments));
                                         break;
                                     case "EPRT":
@@ -315,6 +321,12 @@ namespace PseudoStreamHandler
                             {
                                 controlResponse = null;
                             }
+                        }
+
+                        // a disconnect command ends the session too.
+                        if (controlResponse != null)
+                        {
+                            break;
                         }
                     }
                 }
@@ -635,9 +647,10 @@ namespace PseudoStreamHandler
 
         string FileSize(string pathname)
         {
-            if (!string.IsNullOrEmpty(pathname))
+            long key;
+            IHttpContext context = long.TryParse(pathname, out key) ? PseudoStreamHandler.GetContext(key) : null;
+            if (context != null)
             {
-                IHttpContext context = PseudoStreamHandler.GetContext(long.Parse(pathname));
                 string path = context.URL.LocalPath.Replace("/", "\\");
 
                 StreamData streams;
@@ -659,9 +672,10 @@ namespace PseudoStreamHandler
         
         string Retrieve(string pathname, PassiveListener listener, long offset)
         {
-            if (!string.IsNullOrEmpty(pathname))
+            long key;
+            IHttpContext context = long.TryParse(pathname, out key) ? PseudoStreamHandler.GetContext(key) : null;
+            if (context != null && listener != null)
             {
-                IHttpContext context = PseudoStreamHandler.GetContext(long.Parse(pathname));
                 string path = context.URL.LocalPath.Replace("/", "\\");
 
                 StreamData streams;
@@ -690,7 +704,7 @@ namespace PseudoStreamHandler
 
         string Store(string pathname, PassiveListener listener, long offset)
         {
-            if (!string.IsNullOrEmpty(pathname))
+            if (!string.IsNullOrEmpty(pathname) && listener != null)
             {
                 _done.Reset();
                 Interlocked.Increment(ref _clientCount);
@@ -706,7 +720,7 @@ namespace PseudoStreamHandler
 
         string Append(string pathname, PassiveListener listener, long offset)
         {
-            if (!string.IsNullOrEmpty(pathname))
+            if (!string.IsNullOrEmpty(pathname) && listener != null)
             {
                 _done.Reset();
                 Interlocked.Increment(ref _clientCount);
@@ -722,7 +736,7 @@ namespace PseudoStreamHandler
 
         string StoreUnique(string pathname, PassiveListener listener, long offset)
         {
-            if (!string.IsNullOrEmpty(pathname))
+            if (!string.IsNullOrEmpty(pathname) && listener != null)
             {
                 _done.Reset();
                 Interlocked.Increment(ref _clientCount);

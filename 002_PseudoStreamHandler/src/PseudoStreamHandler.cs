@@ -55,7 +55,12 @@ namespace PseudoStreamHandler
             string ext = Path.GetExtension(relativePath).ToLower();
             try
             {
-                string fPath = string.Format("{0}\\{1}", _env.Directory, relativePath).Replace("\\\\", "\\");
+                string fPath = Path.GetFullPath(string.Format("{0}\\{1}", _env.Directory, relativePath).Replace("\\\\", "\\"));
+                // a path that leaves the media folder is not served
+                if (!fPath.StartsWith(Path.GetFullPath(_env.Directory + "\\"), StringComparison.OrdinalIgnoreCase))
+                {
+                    throw new NotSupportedException();
+                }
                 switch (ext)
                 {
                     case ".mov":
@@ -226,9 +231,17 @@ namespace PseudoStreamHandler
             {
                 context.Range.Left = range;
             }
+            // "-N" asks for the last N bytes; an end past the stream stops at its last byte
             if (parts.Length > 1 && long.TryParse(parts[1], out range))
             {
-                context.Range.Right = range;
+                if (parts[0].Length == 0)
+                {
+                    context.Range.Left = Math.Max(0, context.OutStream.Length - range);
+                }
+                else
+                {
+                    context.Range.Right = Math.Min(range, context.OutStream.Length - 1);
+                }
             }
         }
     }
