@@ -26,6 +26,13 @@ namespace Tests
                 response = server.Get("/clip.avi");
                 Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
                 Assert.Empty(Server.Body(response));
+
+                response = server.Get("/missing.mkv");
+                Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+                response.Close();
+                response = server.Get("/clip.mkv?offset=abc");
+                Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+                response.Close();
             }
         }
 
@@ -41,6 +48,13 @@ namespace Tests
                 Assert.Equal(HttpStatusCode.PartialContent, response.StatusCode);
                 Assert.Equal(100, Server.Body(response).Length);
                 Assert.Equal(1, server.Count("PseudoStreamHandler2.StartFFMpeg"));
+
+                // its temporary file gone, the same query is transcoded again
+                File.Delete(first);
+                response = server.Get("/clip.mkv?duration=1");
+                Assert.Equal(HttpStatusCode.PartialContent, response.StatusCode);
+                response.Close();
+                first = Assert.Single(Directory.GetFiles(Path.Combine(_temp, "pseudostream")));
 
                 Server.Body(server.Get("/clip.mkv?duration=2"));
                 Assert.Equal(2, Directory.GetFiles(Path.Combine(_temp, "pseudostream")).Length);

@@ -62,7 +62,12 @@ namespace PseudoStreamHandler2
             string ext = Path.GetExtension(relativePath).ToLower();
             try
             {
-                string fPath = string.Format("{0}\\{1}", _env.Directory, relativePath).Replace("\\\\", "\\");
+                string fPath = Path.GetFullPath(string.Format("{0}\\{1}", _env.Directory, relativePath).Replace("\\\\", "\\"));
+                // a path that leaves the media folder is not served
+                if (!fPath.StartsWith(Path.GetFullPath(_env.Directory + "\\"), StringComparison.OrdinalIgnoreCase))
+                {
+                    throw new NotSupportedException();
+                }
                 switch (ext)
                 {
                     case ".mov":
@@ -74,8 +79,9 @@ namespace PseudoStreamHandler2
                                 // start new job
                                 StartFFMpeg(httpContext);
                             }
+                            return;
                         }
-                        return;
+                        break;
                 }
 
                 throw new NotSupportedException();
@@ -131,12 +137,16 @@ namespace PseudoStreamHandler2
                     p.PriorityClass = ProcessPriorityClass.High;
                     (ctx as IHttpContext).OnLogging(EventLogEntryType.SuccessAudit, "*************** PseudoStreamHandler2.StartFFMpeg ***************");
                     p.WaitForExit();
+                    p.Dispose();
 
                     ProcessData(ctx as IHttpContext, fPathMp4);
                 }
                 catch (Exception exInner)
                 {
+                    SetHeader(context, 500, Helpers.GetMimeType(".mp4"));
+                    context.OutStream = new MemoryStream(UTF8Encoding.UTF8.GetBytes(""));
                     context.OnLogging(EventLogEntryType.Error, string.Format("PseudoStreamHandler2.StartFFMpeg, Exception: {0}", exInner.Message));
+                    context.OnProcessed();
                 }
             }, context);
         }
@@ -145,39 +155,42 @@ namespace PseudoStreamHandler2
         {
             try
             {
-                string relPath = context.URL.LocalPath.Replace("/", "\\");
-
-                StreamData sdata = StreamCache.Instance[relPath];
-                if (sdata == null)
+                lock (StreamCache.SyncObject)
                 {
-                    sdata = StreamCache.Instance.Add(relPath);
-                }
+                    string relPath = context.URL.LocalPath.Replace("/", "\\");
 
-                sdata.Add(context.URL.PathAndQuery, fpath);
-                sdata.Remove += data_Remove;
+                    StreamData sdata = StreamCache.Instance[relPath];
+                    if (sdata == null)
+                    {
+                        sdata = StreamCache.Instance.Add(relPath);
+                        sdata.Remove += data_Remove;
+                    }
 
-                if (File.Exists(fpath))
-                {
-                    //
-                    // Request / Responce
-                    // "Accept-Ranges: bytes"
-                    // "Content-Range: bytes 954729635-1288244270/1288244271"
-                    // "Connection: Keep-Alive"
-                    //
+                    sdata.Add(context.URL.PathAndQuery, fpath);
 
-                    SetHeader(context, 206, Helpers.GetMimeType(".mp4"));
+                    if (File.Exists(fpath))
+                    {
+                        //
+                        // Request / Responce
+                        // "Accept-Ranges: bytes"
+                        // "Content-Range: bytes 954729635-1288244270/1288244271"
+                        // "Connection: Keep-Alive"
+                        //
 
-                    FileShare share = FileShare.Read;
+                        SetHeader(context, 206, Helpers.GetMimeType(".mp4"));
 
-                    context.OutStream = new FileStream(sdata[context.URL.PathAndQuery], FileMode.Open, FileAccess.Read, share, 32768, true);
+                        FileShare share = FileShare.Read | FileShare.Delete; // the oldest of three may be deleted while it is still sent
 
-                    SetBasicRange(context);
-                    context.OutStream.Seek(context.Range.Left, SeekOrigin.Begin);
-                    SetHeaderRange(context);
-                }
-                else
-                {
-                    throw new FileNotFoundException();
+                        context.OutStream = new FileStream(sdata[context.URL.PathAndQuery], FileMode.Open, FileAccess.Read, share, 32768, true);
+
+                        SetBasicRange(context);
+                        context.OutStream.Seek(context.Range.Left, SeekOrigin.Begin);
+                        SetHeaderRange(context);
+                    }
+                    else
+                    {
+                        throw new FileNotFoundException();
+                    }
                 }
             }
             catch (Exception ex)
@@ -196,24 +209,27 @@ namespace PseudoStreamHandler2
         {
             try
             {
-                string relPath = context.URL.LocalPath.Replace("/", "\\");
-
-                StreamData sdata = StreamCache.Instance[relPath];
-                if (sdata != null && sdata[context.URL.PathAndQuery] != null && File.Exists(sdata[context.URL.PathAndQuery]))
+                lock (StreamCache.SyncObject)
                 {
-                    SetHeader(context, 206, Helpers.GetMimeType(".mp4"));
+                    string relPath = context.URL.LocalPath.Replace("/", "\\");
 
-                    FileShare share = FileShare.Read;
+                    StreamData sdata = StreamCache.Instance[relPath];
+                    if (sdata != null && sdata[context.URL.PathAndQuery] != null && File.Exists(sdata[context.URL.PathAndQuery]))
+                    {
+                        SetHeader(context, 206, Helpers.GetMimeType(".mp4"));
 
-                    context.OutStream = new FileStream(sdata[context.URL.PathAndQuery], FileMode.Open, FileAccess.Read, share, 32768, true);
+                        FileShare share = FileShare.Read | FileShare.Delete; // the oldest of three may be deleted while it is still sent
 
-                    SetRange(context);
-                    context.OutStream.Seek(context.Range.Left, SeekOrigin.Begin);
-                    SetHeaderRange(context);
-                    context.OnProcessed();
-                    return true;
+                        context.OutStream = new FileStream(sdata[context.URL.PathAndQuery], FileMode.Open, FileAccess.Read, share, 32768, true);
+
+                        SetRange(context);
+                        context.OutStream.Seek(context.Range.Left, SeekOrigin.Begin);
+                        SetHeaderRange(context);
+                        context.OnProcessed();
+                        return true;
+                    }
+                    return false;
                 }
-                return false;
             }
             catch (Exception)
             {
@@ -263,12 +279,20 @@ namespace PseudoStreamHandler2
                     }
                 }
 
+                // "-N" asks for the last N bytes; an end past the file stops at its last byte
                 if (parts.Length > 1)
                 {
                     long range = 0;
                     if (long.TryParse(parts[1], out range))
                     {
-                        context.Range.Right = range;
+                        if (parts[0].Length == 0)
+                        {
+                            context.Range.Left = Math.Max(0, context.OutStream.Length - range);
+                        }
+                        else
+                        {
+                            context.Range.Right = Math.Min(range, context.OutStream.Length - 1);
+                        }
                     }
                 }
             }

@@ -45,6 +45,9 @@ namespace PseudoStreamHandler2
             if(_ref.ContainsKey(code))
             {
                 retVal = _ref[code];
+                // transcoded again: the former file goes, and the entry moves to the end without taking another's place
+                OnRemove(retVal);
+                _list.Remove(code);
             }
 
             int lastCode = -1;
@@ -64,7 +67,7 @@ namespace PseudoStreamHandler2
 
             retVal = newPath;
 
-            _ref.Add(code, retVal);
+            _ref[code] = retVal;
 
             return retVal;
         }
