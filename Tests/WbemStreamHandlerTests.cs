@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using Xunit;
 
@@ -37,6 +39,31 @@ namespace Tests
                 response = server.Get("/clip.mkv?format=matroska%20-y", Server.Chrome120);
                 Assert.Equal("video/webm", response.ContentType);
                 Assert.Contains("webm", Encoding.ASCII.GetString(Server.Body(response), 0, 40));
+            }
+        }
+
+        [Fact]
+        public void AnswersAMissingFileAndAnEncoderWithNoPort()
+        {
+            using (Server server = new Server(Path.GetTempPath(), "WbemStreamHandler", "Mp4StreamHandler"))
+            {
+                HttpWebResponse response = server.Get("/missing.mkv", Server.Chrome120);
+                Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+                response.Close();
+
+                // none of the ten ports from 8081 is free for the encoder's listener
+                List<TcpListener> busy = new List<TcpListener>();
+                for (int port = 8081; port < 8091; port++)
+                {
+                    TcpListener listener = new TcpListener(IPAddress.Loopback, port);
+                    listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                    listener.Start();
+                    busy.Add(listener);
+                }
+                response = server.Get("/clip.mkv", Server.Chrome120);
+                busy.ForEach(listener => listener.Stop());
+                Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+                response.Close();
             }
         }
     }

@@ -57,8 +57,8 @@ namespace WbemStreamHandler
         private Object              _contextsSyncObj = new Object();
 
         /// <summary>
-        /// Static and overwritten with whichever port was actually bound, so StartFFMpeg must read
-        /// it only after _waitPort is set.
+        /// Static and overwritten with whichever port was actually bound, or -1 when none could be,
+        /// so StartFFMpeg must read it only after _waitPort is set.
         /// </summary>
         private static Int32             _httpPort = 8081;
         private static ManualResetEvent _waitPort = new ManualResetEvent(false);
@@ -111,15 +111,15 @@ namespace WbemStreamHandler
                 {
                     case ".mov": //https://confluence.atlassian.com/display/JIRA052/QuickTime+and+AVI+Preview+Thumbnails
                     case ".mkv":
-                        // A missing file returns without writing a response.
                         if (fileName != null && File.Exists(fileName))
                         {
                             StartServer(httpContext); StartFFMpeg(httpContext);
+                            return;
                         }
-                        return;
+                        break;
                 }
-                // Extensions other than .mov/.mkv end in a 404 with an empty body. Any other
-                // failure gives a 500.
+                // Extensions other than .mov/.mkv, and a missing file, end in a 404 with an empty
+                // body. Any other failure gives a 500.
                 throw new NotSupportedException();
             }
             catch (NotSupportedException e)
@@ -142,12 +142,15 @@ namespace WbemStreamHandler
         {
             ThreadPool.QueueUserWorkItem(delegate(Object ctx)
             {
-                // Blocks until the listener thread has posted its first accept, so the encoder
-                // never connects before anything is listening. The event is never reset, so later
-                // requests pass straight through.
+                // Blocks until the listener thread has posted its first accept, or has found that
+                // it cannot listen, so the encoder never connects before anything is listening.
+                // The event is never reset, so later requests pass straight through.
                 _waitPort.WaitOne();
+                Boolean started = false;
                 try
                 {
+                    if (_httpPort == -1)
+                    { throw new InvalidOperationException("the listener for the encoder could not start"); }
                     IHttpContext httpContext = (IHttpContext)ctx;
                     // Kills and drops any earlier encoder for the same key first, because
                     // AddContext uses Dictionary.Add and would throw on a duplicate key.
@@ -180,19 +183,29 @@ namespace WbemStreamHandler
                     // Required for RedirectStandardOutput.
                     ffmpeg.StartInfo.UseShellExecute = false;
                     ffmpeg.StartInfo.RedirectStandardOutput = true;
-                    ffmpeg.Start();
+                    started = ffmpeg.Start();
                     // Can only be set once the process exists, so it must come after Start.
                     ffmpeg.PriorityClass = ProcessPriorityClass.High;
                     httpContext.OnLogging(EventLogEntryType.SuccessAudit, "*************** WbemStreamHandler.StartFFMpeg ***************");
                 }
                 catch (Exception err)
-                { context.OnLogging(EventLogEntryType.Error, String.Format("WbemStreamHandler.StartFFMpeg, Exception: {0}", err.Message)); }
+                {
+                    context.OnLogging(EventLogEntryType.Error, String.Format("WbemStreamHandler.StartFFMpeg, Exception: {0}", err.Message));
+                    // An encoder that never started posts nothing, so the browser is answered here.
+                    if (!started)
+                    {
+                        SetHeader(context, (int)HttpStatus.Error, Helpers.GetMimeType(""));
+                        context.OutStream = new MemoryStream(Encoding.UTF8.GetBytes(""));
+                        context.OnProcessed();
+                    }
+                }
             }, context);
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         private void StartServer(IHttpContext context)
         {
-            if (_thread == null)
+            if (_thread == null || !_thread.IsAlive)
             {
                 _thread = new Thread(delegate(Object httpContext)
                 {
@@ -203,10 +216,11 @@ namespace WbemStreamHandler
                         {
                             // Probes up to _attempts ports starting at the last port used. A
                             // result of -1 means none was free, and the thread exits without
-                            // listening.
+                            // listening; the waiting encoders are released and answer 500.
                             _httpPort = Interop.Win32API.GetNextVacantPort(_httpPort, _attempts);
                             if (_httpPort == -1)
                             {
+                                _waitPort.Set();
                                 return;
                             }
                             httpListener.Prefixes.Add(("http://+:") + _httpPort.ToString() + "/");
@@ -216,7 +230,7 @@ namespace WbemStreamHandler
                             httpListener.Start();
                         }
                         catch (Exception)
-                        { }
+                        { _httpPort = -1; _waitPort.Set(); } // a listener that cannot start counts as no free port
                         // Wait set is the stop event plus the current accept. Each pending accept
                         // handle is removed and closed before the next BeginGetContext.
                         List<WaitHandle> handless = new List<WaitHandle>();
@@ -248,8 +262,8 @@ namespace WbemStreamHandler
                     }
                 });
             }
-            // The listener thread is created once per instance and started only when it isn't
-            // already running.
+            // The listener thread is created again once it has ended, and started only when it
+            // isn't already running; the method is synchronized, so two first requests start one.
             if (!_thread.IsAlive)
             { _thread.Start(context); }
         }
@@ -268,11 +282,11 @@ namespace WbemStreamHandler
             {
                 HttpListenerContext ctx = httpListener.EndGetContext(ar);
                 // The encoder connects to "/{key}", so the path minus slashes is the context key.
-                // A path that isn't a number throws here and is silently dropped, because context
-                // is still null.
-                context = GetContext(Convert.ToInt32(ctx.Request.Url.LocalPath.Replace("/","")));
+                // A path that isn't a known key is answered 404, which ends the encoder.
+                Int32 key;
+                context = Int32.TryParse(ctx.Request.Url.LocalPath.Replace("/",""), out key) ? GetContext(key) : null;
                 if (context == null)
-                { return; }
+                { ctx.Response.StatusCode = (int)HttpStatus.NotFound; ctx.Response.Close(); return; }
                 context.HttpContext.SetHandlerContext(ctx);
                 context.HttpContext.Closed += new EventHandler<HandlerEventArgs>(context_Closed);
                 SetHeader(context.HttpContext, (int)HttpStatus.OK, Helpers.GetMimeType(GetBrowserSupportedExt(context)));
@@ -334,9 +348,10 @@ namespace WbemStreamHandler
                 Int32 key = context.GetUniqueKeyPerPath;
                 if (_contexts.ContainsKey(key))
                 {
-                    // Kill throws if the process has already exited. That is ignored so the entry
-                    // is still removed.
-                    try { _contexts[key].FFMpeg.Kill(); _contexts[key].FFMpeg.Dispose(); } catch { }
+                    // Kill throws if the process has already exited. That is ignored so the process
+                    // is still disposed and the entry removed.
+                    try { _contexts[key].FFMpeg.Kill(); } catch { }
+                    _contexts[key].FFMpeg.Dispose();
                     _contexts.Remove(key);
                 }
             }
