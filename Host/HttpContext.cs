@@ -75,8 +75,8 @@ namespace Host
                     : OutStream.CanSeek ? OutStream.Length - OutStream.Position : -1;
                 if (count >= 0) response.ContentLength64 = count; else response.SendChunked = true;
 
-                // Mono's chunked request stream, which 004 relays, reads 0 before its end when a read
-                // brings only chunk framing; at its end every read gives 0 at once
+                // Mono's chunked request stream, which WbemStreamHandler relays, reads 0 before its end when
+                // a read brings only chunk framing; at its end every read gives 0 at once
                 byte[] buffer = new byte[32768];
                 int read, empty = 0;
                 while (count != 0 && empty < 3)
