@@ -81,7 +81,7 @@ namespace PseudoStreamHandler
 
         int _clientCount = 0;
 
-        object _сntrlStreamSyncObj = new object();
+        object _controlStreamSyncObj = new object();
         #endregion
 
         #region --- Methods ---
@@ -107,7 +107,7 @@ namespace PseudoStreamHandler
                 using (_controlStream = client.GetStream())
                 {
                     // write a connection-established response.
-                    lock (_сntrlStreamSyncObj)
+                    lock (_controlStreamSyncObj)
                     {
                         WriteControlStream(_controlStream, "220 Service Ready.");
                     }
@@ -121,7 +121,7 @@ namespace PseudoStreamHandler
                     long offset = 0;
 
                     // while there's request(s),
-                    // process each request and write an appriopriate response.
+                    // process each request and write an appropriate response.
                     while (client != null && client.Connected
                            && !String.IsNullOrEmpty(controlRequest = ReadControlStream(client, _controlStream)))
                     {
@@ -198,16 +198,7 @@ namespace PseudoStreamHandler
                                         controlResponse = Passive(client, ref dataListener);
                                         break;
                                     case "TYPE":
-                                        switch (requestTokens.Length == 3 ? requestTokens[2] : null)
-                                        {
-                                            case null:
-                                                controlResponse = Type(requestTokens[1], null);
-                                                break;
-
-                                            default:
-                                                controlResponse = Type(requestTokens[1], requestTokens[2]);
-                                                break;
-                                        }
+                                        controlResponse = Type(requestTokens[1], requestTokens.Length == 3 ? requestTokens[2] : null);
                                         break;
                                     case "STRU":
                                         controlResponse = Structure(arguments);
@@ -306,7 +297,7 @@ namespace PseudoStreamHandler
                                 }
                             }
 
-                            lock (_сntrlStreamSyncObj)
+                            lock (_controlStreamSyncObj)
                             {
                                 // write the response.
                                 WriteControlStream(_controlStream, controlResponse);
@@ -344,7 +335,7 @@ namespace PseudoStreamHandler
                 // close the data listener socket, if it's open.
                 ClearPassiveListener(ref dataListener);
 
-                // dispose the http context.
+                // dispose the client.
                 Dispose();
             }
         }
@@ -802,7 +793,7 @@ namespace PseudoStreamHandler
         {
             // Initialize the response to be "Request action not taken."
             IHttpContext httpContext = null;
-            long offset = (long)0x00;
+            long offset = 0;
             MemoryStream memoryStreamToUse = null;
             string responseMessage = "450 Requested file action not taken.";
 
@@ -871,7 +862,7 @@ namespace PseudoStreamHandler
             {
                 memoryStreamToUse = null;
 
-                lock (_сntrlStreamSyncObj)
+                lock (_controlStreamSyncObj)
                 {
                     // write the response.
                     WriteControlStream(_controlStream, responseMessage);
@@ -883,7 +874,7 @@ namespace PseudoStreamHandler
         {
             // Initialize the response to be "Request action not taken."
             IHttpContext httpContext = null;
-            long offset = (long)0x00;
+            long offset = 0;
             MemoryStream memoryStreamToUse = null;
             string responseMessage = "450 Requested file action not taken.";            
 
@@ -947,7 +938,7 @@ namespace PseudoStreamHandler
                     catch { /* Ignored */ }
                 }
 
-                lock (_сntrlStreamSyncObj)
+                lock (_controlStreamSyncObj)
                 {
                     // write the response.
                     WriteControlStream(_controlStream, responseMessage);                    
@@ -959,7 +950,7 @@ namespace PseudoStreamHandler
         {
             // Initialize the response to be "Request action not taken."
             IHttpContext httpContext = null;
-            long offset = (long)0x00;
+            long offset = 0;
             MemoryStream memoryStreamToUse = null;
             string responseMessage = "450 Requested file action not taken.";
 
@@ -1025,7 +1016,7 @@ namespace PseudoStreamHandler
                     catch { /* Ignored */ }
                 }
 
-                lock (_сntrlStreamSyncObj)
+                lock (_controlStreamSyncObj)
                 {
                     // write the response.
                     WriteControlStream(_controlStream, responseMessage);
@@ -1101,7 +1092,7 @@ namespace PseudoStreamHandler
                     currentByteCount = input.Read(data, 0, data.Length);
 
                     // Composes the request.
-                    request.AppendFormat("{0}", Encoding.ASCII.GetString(data, 0, currentByteCount));
+                    request.Append(Encoding.ASCII.GetString(data, 0, currentByteCount));
 
                 } while (input.DataAvailable);
             }
@@ -1135,7 +1126,7 @@ namespace PseudoStreamHandler
         {
             Interlocked.Decrement(ref _clientCount);
 
-            if (object.Equals(_clientCount, 0))
+            if (_clientCount == 0)
             {
                 _done.Set();
             }
