@@ -223,7 +223,7 @@ namespace WbemStreamHandler
                                 _waitPort.Set();
                                 return;
                             }
-                            httpListener.Prefixes.Add(("http://+:") + _httpPort.ToString() + "/");
+                            httpListener.Prefixes.Add("http://+:" + _httpPort.ToString() + "/");
                             // Writes to a client that has disconnected are not surfaced as
                             // exceptions.
                             httpListener.IgnoreWriteExceptions = true;
@@ -233,17 +233,17 @@ namespace WbemStreamHandler
                         { _httpPort = -1; _waitPort.Set(); } // a listener that cannot start counts as no free port
                         // Wait set is the stop event plus the current accept. Each pending accept
                         // handle is removed and closed before the next BeginGetContext.
-                        List<WaitHandle> handless = new List<WaitHandle>();
-                        handless.Add(_stopServer);
+                        List<WaitHandle> handles = new List<WaitHandle>();
+                        handles.Add(_stopServer);
                         while (httpListener.IsListening)
                         {
                             try
                             {
-                                IAsyncResult asyncResult = httpListener.BeginGetContext(new AsyncCallback(DoAcceptTcpClientCallback), httpListener);
+                                IAsyncResult asyncResult = httpListener.BeginGetContext(new AsyncCallback(DoGetContextCallback), httpListener);
                                 _waitPort.Set();
-                                handless.Add(asyncResult.AsyncWaitHandle);
-                                WaitHandle.WaitAny(handless.ToArray());
-                                handless.Remove(asyncResult.AsyncWaitHandle);
+                                handles.Add(asyncResult.AsyncWaitHandle);
+                                WaitHandle.WaitAny(handles.ToArray());
+                                handles.Remove(asyncResult.AsyncWaitHandle);
                                 asyncResult.AsyncWaitHandle.Close();
                                 // Non-blocking check, so a completed accept doesn't hold the loop
                                 // when no stop is requested.
@@ -273,7 +273,7 @@ namespace WbemStreamHandler
             _stopServer.Set();
         }
 
-        private void DoAcceptTcpClientCallback(IAsyncResult ar)
+        private void DoGetContextCallback(IAsyncResult ar)
         {
             StreamContext context = null;
             HttpListener httpListener = (HttpListener)ar.AsyncState;
@@ -458,7 +458,7 @@ namespace WbemStreamHandler
             ((IHttpContext)sender).Closed -= new EventHandler<HandlerEventArgs>(context_Closed);
             try
             {
-                HttpListenerContext httpContext = (HttpListenerContext)(Object)e.HandlerContext;
+                HttpListenerContext httpContext = (HttpListenerContext)e.HandlerContext;
                 if (httpContext != null)
                 {
                     httpContext.Request.InputStream.Close();
