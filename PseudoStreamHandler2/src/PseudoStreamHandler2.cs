@@ -306,8 +306,7 @@ namespace PseudoStreamHandler2
 
         private int GetMarker(IHttpContext context)
         {
-            int retVal = context.GetUniqueKeyPerRequest;
-            return retVal;
+            return context.GetUniqueKeyPerRequest;
         }
 
         private static bool IsBrowserSupported(ClientInfo info)

@@ -38,15 +38,12 @@ namespace PseudoStreamHandler2
 
         public string Add(string key, string newPath)
         {
-            string retVal = string.Empty;
-
             int code = key.GetHashCode();
 
             if(_ref.ContainsKey(code))
             {
-                retVal = _ref[code];
                 // transcoded again: the former file goes, and the entry moves to the end without taking another's place
-                OnRemove(retVal);
+                OnRemove(_ref[code]);
                 _list.Remove(code);
             }
 
@@ -65,11 +62,9 @@ namespace PseudoStreamHandler2
                 _ref.Remove(lastCode);
             }
 
-            retVal = newPath;
+            _ref[code] = newPath;
 
-            _ref[code] = retVal;
-
-            return retVal;
+            return newPath;
         }
 
         private void OnRemove(string v)
