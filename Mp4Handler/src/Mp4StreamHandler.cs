@@ -80,14 +80,14 @@ namespace Mp4Handler
 			}
 			catch (NotSupportedException e)
 			{
-				SetHeader(httpContext, 404, Helpers.GetMimeType(ext));
+				SetHeader(httpContext, (int)HttpStatus.NotFound, Helpers.GetMimeType(ext));
 				httpContext.OutStream = new MemoryStream(Encoding.UTF8.GetBytes(""));
 				httpContext.OnLogging(EventLogEntryType.Error, e.Message);
 				httpContext.OnProcessed();
 			}
 			catch(Exception e)
 			{
-				SetHeader(httpContext, 500, Helpers.GetMimeType(ext));
+				SetHeader(httpContext, (int)HttpStatus.Error, Helpers.GetMimeType(ext));
 				httpContext.OutStream = new MemoryStream(Encoding.UTF8.GetBytes(""));
 				httpContext.OnLogging(EventLogEntryType.Error, e.Message);
 				httpContext.OnProcessed();

@@ -82,14 +82,14 @@ namespace PseudoStreamHandler
             }
             catch (NotSupportedException nEx)
             {
-                SetHeader(httpContext, 404, Helpers.GetMimeType(ext));
+                SetHeader(httpContext, (int)HttpStatus.NotFound, Helpers.GetMimeType(ext));
                 httpContext.OutStream = new MemoryStream(Encoding.UTF8.GetBytes(""));
                 httpContext.OnLogging(EventLogEntryType.Error, string.Format("PseudoStreamHandler.Process, NotSupportedException: {0}", nEx.Message));
                 httpContext.OnProcessed();
             }
             catch (Exception ex)
             {
-                SetHeader(httpContext, 500, Helpers.GetMimeType(ext));
+                SetHeader(httpContext, (int)HttpStatus.Error, Helpers.GetMimeType(ext));
                 httpContext.OutStream = new MemoryStream(Encoding.UTF8.GetBytes(""));
                 httpContext.OnLogging(EventLogEntryType.Error, string.Format("PseudoStreamHandler.Process, Exception: {0}", ex.Message));
                 httpContext.OnProcessed();
@@ -176,7 +176,7 @@ namespace PseudoStreamHandler
         {
             if (context != null && !ProcessMemorizedData(context))
             {
-                SetHeader(context, 500, Helpers.GetMimeType(".mp4"));
+                SetHeader(context, (int)HttpStatus.Error, Helpers.GetMimeType(".mp4"));
                 context.OutStream = new MemoryStream(Encoding.UTF8.GetBytes(""));
                 context.OnLogging(EventLogEntryType.Error, "PseudoStreamHandler.ProcessData: nothing was stored");
                 context.OnProcessed();

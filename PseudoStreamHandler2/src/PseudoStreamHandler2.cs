@@ -88,14 +88,14 @@ namespace PseudoStreamHandler2
             }
             catch (NotSupportedException nEx)
             {
-                SetHeader(httpContext, 404, Helpers.GetMimeType(ext));
+                SetHeader(httpContext, (int)HttpStatus.NotFound, Helpers.GetMimeType(ext));
                 httpContext.OutStream = new MemoryStream(UTF8Encoding.UTF8.GetBytes(""));
                 httpContext.OnLogging(EventLogEntryType.Error, string.Format("PseudoStreamHandler2.Process, NotSupportedException: {0}", nEx.Message));
                 httpContext.OnProcessed();
             }
             catch (Exception ex)
             {
-                SetHeader(httpContext, 500, Helpers.GetMimeType(ext));
+                SetHeader(httpContext, (int)HttpStatus.Error, Helpers.GetMimeType(ext));
                 httpContext.OutStream = new MemoryStream(UTF8Encoding.UTF8.GetBytes(""));
                 httpContext.OnLogging(EventLogEntryType.Error, string.Format("PseudoStreamHandler2.Process, Exception: {0}", ex.Message));
                 httpContext.OnProcessed();
@@ -143,7 +143,7 @@ namespace PseudoStreamHandler2
                 }
                 catch (Exception exInner)
                 {
-                    SetHeader(context, 500, Helpers.GetMimeType(".mp4"));
+                    SetHeader(context, (int)HttpStatus.Error, Helpers.GetMimeType(".mp4"));
                     context.OutStream = new MemoryStream(UTF8Encoding.UTF8.GetBytes(""));
                     context.OnLogging(EventLogEntryType.Error, string.Format("PseudoStreamHandler2.StartFFMpeg, Exception: {0}", exInner.Message));
                     context.OnProcessed();
@@ -195,7 +195,7 @@ namespace PseudoStreamHandler2
             }
             catch (Exception ex)
             {
-                SetHeader(context, 500, Helpers.GetMimeType(".mp4"));
+                SetHeader(context, (int)HttpStatus.Error, Helpers.GetMimeType(".mp4"));
                 context.OutStream = new MemoryStream(UTF8Encoding.UTF8.GetBytes(""));
                 context.OnLogging(EventLogEntryType.Error, string.Format("PseudoStreamHandler2.ProcessData, Exception: {0}", ex.Message));
             }
